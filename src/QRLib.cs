@@ -67,7 +67,7 @@ namespace qrlib
 
 				var jj = dsn.IndexOf ( "Password" );
 				// A connection string without "Password" is only logged; processing continues.
-				if ( jj > 0 ) {
+				if ( jj >= 0 ) {
 				} else {
 					_logs ( @"Получена некорректная строка подключения!" );
 				}
