@@ -96,10 +96,13 @@ namespace qrlib
 					};
 
 					// Encodes a 256x256 QR image, then saves it as JPEG bytes.
-					var bitmap = new Bitmap( qrwriter.Write( stemp ) );
+					Bitmap bitmap;
+					using (var written = qrwriter.Write ( stemp ))
+						bitmap = new Bitmap ( written );
 
 					// преобразование изображения в байт-массив
 					byte[] qrbyte = null;
+					using (bitmap)
 					using (var stream = new MemoryStream()) {
 						bitmap.Save ( stream, System.Drawing.Imaging.ImageFormat.Jpeg );
 						qrbyte = stream.ToArray ();
