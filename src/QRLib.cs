@@ -29,10 +29,10 @@ namespace qrlib
 				sb.Append ( @" *" + Environment.NewLine + Environment.NewLine + @" ----------------------- * " + Environment.NewLine );
 
 				var appDomain = AppDomain.CurrentDomain;
-				var directores = (from asm in appDomain.GetAssemblies () orderby asm.GetName().Name select asm);
+				var assemblies = (from asm in appDomain.GetAssemblies () orderby asm.GetName().Name select asm);
 
-				foreach ( var ass in directores ) {
-					sb.Append ( ass.GetName().Name + "  " + ass.GetName().CodeBase + "  " + Environment.NewLine );
+				foreach ( var assembly in assemblies ) {
+					sb.Append ( assembly.GetName().Name + "  " + assembly.GetName().CodeBase + "  " + Environment.NewLine );
 				};
 
 				sb.Append ( @" * ----------------------- * " + Environment.NewLine );
@@ -65,9 +65,9 @@ namespace qrlib
 			int retcode = 0;
 			try {
 
-				var jj = dsn.IndexOf ( "Password" );
+				var passwordIndex = dsn.IndexOf ( "Password" );
 				// A connection string without "Password" is only logged; processing continues.
-				if ( jj >= 0 ) {
+				if ( passwordIndex >= 0 ) {
 				} else {
 					_logs ( @"Получена некорректная строка подключения!" );
 				}
