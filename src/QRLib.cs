@@ -72,7 +72,7 @@ namespace qrlib
 					_logs ( @"Получена некорректная строка подключения!" );
 				}
 
-				if ( string.IsNullOrWhiteSpace ( data ) || string.IsNullOrEmpty ( data ) ) {
+				if ( string.IsNullOrWhiteSpace ( data ) ) {
 				} else {
 					var utf8 = Encoding.GetEncoding ( @"UTF-8" );
 					var win1251 = Encoding.GetEncoding ( "Windows-1251" );
