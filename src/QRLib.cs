@@ -28,8 +28,7 @@ namespace qrlib
 				var sb = new StringBuilder ();
 				sb.Append ( @" *" + Environment.NewLine + Environment.NewLine + @" ----------------------- * " + Environment.NewLine );
 
-				var appDomain = AppDomain.CurrentDomain;
-				var assemblies = (from asm in appDomain.GetAssemblies () orderby asm.GetName().Name select asm);
+				var assemblies = (from asm in AppDomain.CurrentDomain.GetAssemblies () orderby asm.GetName().Name select asm);
 
 				foreach ( var assembly in assemblies ) {
 					sb.Append ( assembly.GetName().Name + "  " + assembly.GetName().CodeBase + "  " + Environment.NewLine );
